@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace EpicGuns;
 
+internal enum FirearmSoundKind { Pistol, Shotgun, Rifle, PumpOpen, PumpClose }
+
 internal static class FirearmAudio
 {
     internal static AudioClip? PumpOpenClip, PumpCloseClip;

@@ -44,7 +44,6 @@ internal static class BulletModel
         SetFloat(tracer, "_Glossiness", 0.85f);
 
         var trail = projectile.AddComponent<TrailRenderer>();
-        trail.name = "EpicGuns_45ACP_Tracer";
         trail.sharedMaterial = tracer;
         trail.time = EpicGunsConfig.TracerLifetime.Value;
         trail.startWidth = EpicGunsConfig.TracerWidth.Value;

@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using Jotunn.Configs;
 
 namespace EpicGuns;
 
@@ -65,9 +66,9 @@ internal static class EpicGunsConfig
         ProjectileSpeed.SettingChanged -= handler; StaminaPerShot.SettingChanged -= handler; DisableFiringPushback.SettingChanged -= handler; FiringPushback.SettingChanged -= handler;
     }
 
-    private static ConfigEntry<T> BindSynced<T>(EpicGunsPlugin plugin, string section, string key, T value, string description) => plugin.Config.Bind(section, key, value, new ConfigDescription($"{description} [Synced with server]", null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
+    internal static ConfigEntry<T> BindSynced<T>(EpicGunsPlugin plugin, string section, string key, T value, string description) => plugin.Config.Bind(section, key, value, new ConfigDescription($"{description} [Synced with server]", null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
 
-    private static ConfigEntry<float> BindSynced(EpicGunsPlugin plugin, string section, string key, float value, string description, float minimum, float maximum) =>
+    internal static ConfigEntry<float> BindSynced(EpicGunsPlugin plugin, string section, string key, float value, string description, float minimum, float maximum) =>
         plugin.Config.Bind(section, key, value, new ConfigDescription(
             $"{description} [Synced with server]",
             new AcceptableValueRange<float>(minimum, maximum),

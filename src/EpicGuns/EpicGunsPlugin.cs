@@ -58,7 +58,7 @@ public sealed class EpicGunsPlugin : BaseUnityPlugin
         EpicGunsConfig.UnsubscribeBalanceChanges(OnBalanceConfigChanged);
         SpecialAmmo.Shutdown();
         LongGuns.Shutdown();
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(PluginGuid);
         if (Instance == this) Instance = null;
     }
 

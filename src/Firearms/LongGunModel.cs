@@ -77,7 +77,7 @@ internal static class LongGunModel
         prefab.AddComponent<PistolVisualSafety>().Configure(root, renderers, logger);
     }
 
-    static Material Mat(Material source, string name, Color color, float metal)
+    internal static Material Mat(Material source, string name, Color color, float metal)
     {
         Material material = new(source) { name = "EpicGuns_" + name };
         if (material.HasProperty("_MainTex")) material.SetTexture("_MainTex", Texture2D.whiteTexture);
@@ -85,11 +85,11 @@ internal static class LongGunModel
         if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", metal); if (material.HasProperty("_Glossiness")) material.SetFloat("_Glossiness", .42f);
         return material;
     }
-    static void Box(Transform t, string n, float x, float y, float z, float w, float h, float d, Material m, float angle = 0)
+    internal static void Box(Transform t, string n, float x, float y, float z, float w, float h, float d, Material m, float angle = 0)
     { Part(t, n, PrimitiveType.Cube, new Vector3(x, y, z), new Vector3(w, h, d), new Vector3(angle, 0, 0), m); }
-    static void Cylinder(Transform t, string n, float x, float y, float z, float diameter, float length, Material m)
+    internal static void Cylinder(Transform t, string n, float x, float y, float z, float diameter, float length, Material m)
     { Part(t, n, PrimitiveType.Cylinder, new Vector3(x, y, z), new Vector3(diameter, length / 2f, diameter), new Vector3(90, 0, 0), m); }
-    static GameObject Part(Transform parent, string name, PrimitiveType type, Vector3 position, Vector3 scale, Vector3 rotation, Material material)
+    internal static GameObject Part(Transform parent, string name, PrimitiveType type, Vector3 position, Vector3 scale, Vector3 rotation, Material material)
     {
         GameObject result = GameObject.CreatePrimitive(type); result.name = name; result.transform.SetParent(parent, false);
         result.transform.localPosition = position; result.transform.localScale = scale; result.transform.localRotation = Quaternion.Euler(rotation);

@@ -99,7 +99,7 @@ namespace EpicGuns
             LongGunModel.Replace(weapon.ItemPrefab, rifle, logger);
             Items.Add(name, weapon); ItemManager.Instance.AddItem(weapon);
         }
-        private static EffectList SoundEffect(string name, bool rifle) => FirearmAudio.Create(name + "_ShotSound", rifle ? FirearmSoundKind.AssaultRifle : FirearmSoundKind.Shotgun);
+        private static EffectList SoundEffect(string name, bool rifle) => FirearmAudio.Create(name + "_ShotSound", rifle ? FirearmSoundKind.Rifle : FirearmSoundKind.Shotgun);
         internal static void Apply(object sender, System.EventArgs args)
         {
             foreach (var pair in Items)
