@@ -138,8 +138,7 @@ namespace BepInEx.Configuration
             if (System.IO.File.Exists(configPath))
                 foreach (var line in System.IO.File.ReadAllLines(configPath).Select(l => l.Trim()))
                     if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1];
-                    else if (!line.StartsWith('#') && line.Contains('='))
-                        _stored[(section, line[..line.IndexOf('=')].Trim())] = line[(line.IndexOf('=') + 1)..].Trim();
+                    else if (!line.StartsWith('#') && line.IndexOf('=') is var at and > 0) _stored[(section, line[..at].Trim())] = line[(at + 1)..].Trim();
             if (saveOnInit) Save();
         }
 

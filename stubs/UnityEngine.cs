@@ -53,15 +53,11 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.All.Where(o => o.activeInHierarchy).SelectMany(o => o.m_components.OfType<T>()).ToArray();
 
-        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
-        {
-            var copy = Instantiate(original);
-            copy.transform.position = position; copy.transform.rotation = rotation;
-            return copy;
-        }
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) => Copy(original, null, (position, rotation));
+        public static GameObject Instantiate(GameObject original, Transform parent = null) => Copy(original, parent, null);
 
         /// <summary>Copies the object's hierarchy, its components and their serialized fields; references inside it point at the copies.</summary>
-        public static GameObject Instantiate(GameObject original, Transform parent = null)
+        private static GameObject Copy(GameObject original, Transform parent, (Vector3, Quaternion)? pose)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>();
@@ -69,6 +65,7 @@ namespace UnityEngine
             foreach (var pair in map) if (pair.Key is Component) CopyFields(pair.Key, pair.Value, map);
             copy.name = original.name + "(Clone)";
             copy.transform.SetParent(parent, false);
+            if (pose != null) (copy.transform.position, copy.transform.rotation) = pose.Value;
             copy.Refresh();
             return copy;
         }

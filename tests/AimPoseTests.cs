@@ -37,7 +37,8 @@ public class AimPoseTests
         TestGame.Frames(1);
         Assert.True(Vector3.Angle(Bone(player, "EpicGuns_LongGun_Model").forward, aim) < 1f);
         var grip = Bone(player, "EpicGuns_SupportGrip").position - bones[3].position;
-        Assert.True(Vector3.Distance(bones[3].position + grip.normalized * Math.Min(grip.magnitude, .539f), bones[5].position) < 1e-3f);
+        float reach = .54f - .001f;
+        Assert.True(Vector3.Distance(bones[3].position + grip.normalized * Math.Min(grip.magnitude, reach), bones[5].position) < 1e-3f);
 
         try
         {

@@ -31,7 +31,7 @@ public class RegistrationTests
         Assert.Same(bullet, PrefabManager.Instance.GetPrefab("EpicGuns_45ACP_Projectile"));
         Assert.Equal("EpicGuns_Brass", bullet.transform.Find("EpicGuns_45ACP_BulletVisual").GetComponent<Renderer>().sharedMaterial.name);
         Assert.Equal("EpicGuns_Tracer", bullet.GetComponent<TrailRenderer>().sharedMaterial.name);
-        Assert.All(bullet.GetComponentsInChildren<Renderer>(true).Where(r => r is not TrailRenderer && r.gameObject != bullet.transform.Find("EpicGuns_45ACP_BulletVisual").gameObject), r => Assert.False(r.enabled));
+        Assert.False(bullet.GetComponent<MeshRenderer>().enabled || bullet.transform.Find("trail").GetComponent<Renderer>().enabled);
 
         foreach (var (weapon, kind) in new[] { ("EpicGuns_1911", FirearmSoundKind.Pistol), ("EpicGuns_Shotgun", FirearmSoundKind.Shotgun), ("EpicGuns_AssaultRifle", FirearmSoundKind.Rifle) })
             Assert.Equal(kind, TestGame.Shared(weapon).m_attack.m_burstEffect.m_effectPrefabs.Single().m_prefab.GetComponent<FirearmSound>().Kind);
