@@ -25,6 +25,7 @@ public class AssetTests
         File.WriteAllBytes(Path.Combine(folder, "stereo.wav"), Wave(1, 2, 22050, 16, new byte[400]));
         File.WriteAllBytes(Path.Combine(folder, "8bit.wav"), Wave(1, 1, 22050, 8, new byte[100]));
         File.WriteAllText(Path.Combine(folder, "text.wav"), "not a sound at all");
+        File.WriteAllBytes(Path.Combine(folder, "trailing.wav"), [.. Wave(1, 1, 22050, 16, new byte[100]), .. "LIST"u8, .. BitConverter.GetBytes(-8)]);
         var logger = new ManualLogSource("EpicGuns");
         AudioClip stereo = null;
         var log = TestGame.Capture(() =>
@@ -33,6 +34,8 @@ public class AssetTests
             Assert.Null(EpicGunAssets.LoadWave("8bit.wav", "EightBit", logger));
             Assert.Null(EpicGunAssets.LoadWave("text.wav", "Text", logger));
             Assert.Null(EpicGunAssets.LoadWave("missing.wav", "Missing", logger));
+            var trailing = Task.Run(() => EpicGunAssets.LoadWave("trailing.wav", "Trailing", logger));
+            Assert.True(trailing.Wait(TimeSpan.FromSeconds(5)) && trailing.Result.samples == 50);
         });
         Assert.Equal(("Stereo", 2, 22050, 100), (stereo.name, stereo.channels, stereo.frequency, stereo.samples));
         Assert.Contains("Could not load EpicGuns audio: Expected 16-bit PCM WAV", log);

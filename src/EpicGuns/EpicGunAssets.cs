@@ -45,7 +45,7 @@ internal static class EpicGunAssets
             if (new string(reader.ReadChars(4)) != "WAVE") throw new InvalidDataException("Not WAVE");
             short format = 0, channels = 0, bits = 0; int sampleRate = 0; byte[] data = null;
             while (file.Position + 8 <= file.Length) {
-                string id = new string(reader.ReadChars(4)); int size = reader.ReadInt32(); long next = file.Position + size + (size & 1);
+                string id = new string(reader.ReadChars(4)); int size = reader.ReadInt32(); long next = file.Position + (uint)size + (size & 1);
                 if (id == "fmt ") { format = reader.ReadInt16(); channels = reader.ReadInt16(); sampleRate = reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt16(); bits = reader.ReadInt16(); }
                 else if (id == "data") data = reader.ReadBytes(size);
                 file.Position = Math.Min(next, file.Length);
