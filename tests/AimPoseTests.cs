@@ -10,11 +10,11 @@ public class AimPoseTests
         try
         {
             Application.isBatchMode = true;
-            Assert.Null(TestGame.NewPlayer().GetComponent<PistolAimController>());
+            Assert.Null(TestGame.NewPlayer().GetComponent<FirearmAimController>());
         }
         finally { Application.isBatchMode = false; }
         var player = TestGame.NewPlayer();
-        Assert.Single(player.GetComponentsInChildren<PistolAimController>(true));
+        Assert.Single(player.GetComponentsInChildren<FirearmAimController>(true));
         var aim = new Vector3(.3f, .2f, 1f).normalized;
         player.SetLookDir(aim);
         var bones = new[] { "RightArm", "RightForeArm", "RightHand", "LeftArm", "LeftForeArm", "LeftHand" }.Select(name => Bone(player, name)).ToArray();

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace EpicGuns
 {
     [DefaultExecutionOrder(10000)]
-    internal sealed class PistolAimController : MonoBehaviour
+    internal sealed class FirearmAimController : MonoBehaviour
     {
         private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> LeftItem = AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_leftItem");
         private Player _player;
@@ -138,8 +138,8 @@ namespace EpicGuns
         private static void Postfix(Player __instance)
         {
             // The aim pose only matters on a visible client; skip it on a headless dedicated server.
-            if (!Application.isBatchMode && __instance.GetComponent<PistolAimController>() == null)
-                __instance.gameObject.AddComponent<PistolAimController>();
+            if (!Application.isBatchMode && __instance.GetComponent<FirearmAimController>() == null)
+                __instance.gameObject.AddComponent<FirearmAimController>();
         }
     }
 }
