@@ -32,12 +32,12 @@ internal static class PistolModel
         LongGunModel.Box(t, "FrontSight", 0f, .058f, .120f, .005f, .008f, .008f, dark);
         LongGunModel.Box(t, "RearSight", 0f, .058f, -.060f, .020f, .009f, .008f, dark);
         LongGunModel.Box(t, "MagazineBase", 0f, -.080f, -.060f, .030f, .008f, .045f, dark, -18f);
-        prefab.AddComponent<PistolVisualSafety>().Configure(root, renderers, logger);
+        prefab.AddComponent<FirearmVisualSafety>().Configure(root, renderers, logger);
     }
 }
 
 /// <summary>Keeps a firearm's crossbow renderers off while its model is there, and turns them back on if the model is gone.</summary>
-internal sealed class PistolVisualSafety : MonoBehaviour
+internal sealed class FirearmVisualSafety : MonoBehaviour
 {
     private static ManualLogSource? _logger;
     [SerializeField] private GameObject? _model;

@@ -74,7 +74,7 @@ internal static class LongGunModel
         for (int side = -1; side <= 1; side += 2)
             for (int i = 0; i < 3; ++i) Part(t, "ReceiverPin", PrimitiveType.Sphere, new Vector3(side * .034f, .023f, i * .065f), new Vector3(.007f, .009f, .009f), Vector3.zero, brass);
         GameObject gripSupport = new("EpicGuns_SupportGrip"); gripSupport.transform.SetParent(t, false); gripSupport.transform.localPosition = new Vector3(0f, -.036f, .25f);
-        prefab.AddComponent<PistolVisualSafety>().Configure(root, renderers, logger);
+        prefab.AddComponent<FirearmVisualSafety>().Configure(root, renderers, logger);
     }
 
     internal static Material Mat(Material source, string name, Color color, float metal)
