@@ -26,7 +26,7 @@ internal static class PumpReloadFinishPatch
     private static void Postfix(Player __instance, Player.MinorActionData? __state, List<Player.MinorActionData> ___m_actionQueue)
     {
         if (__state is not null && Completed(__state.m_time, __state.m_duration, ___m_actionQueue.Contains(__state))
-            && (object)__instance.GetCurrentWeapon() == __state.m_item && __instance.IsWeaponLoaded())
+            && __instance.GetCurrentWeapon() == __state.m_item && __instance.IsWeaponLoaded())
             FirearmAudio.PumpCloseEffect?.Create(__instance.GetCenterPoint(), Quaternion.identity);
     }
     internal static bool Completed(float elapsed, float duration, bool stillQueued) => elapsed > duration && !stillQueued;

@@ -66,7 +66,7 @@ namespace EpicGuns
             _hand.rotation = targetRotation * Quaternion.Inverse(_model.rotation) * _hand.rotation;
 
             // Rifles gain a secondary hand on the grip marker; pistols rest the off-hand at the side.
-            if (LeftItem((Humanoid)_player) == null && !_player.IsBlocking() && _leftUpperArm != null && _leftLowerArm != null && _leftHand != null)
+            if (LeftItem(_player) == null && !_player.IsBlocking() && _leftUpperArm != null && _leftLowerArm != null && _leftHand != null)
             {
                 if (isLongGun)
                 {

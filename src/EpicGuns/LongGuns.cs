@@ -49,8 +49,7 @@ namespace EpicGuns
         }
         private static ItemConfig Config(string key, string icon, bool weapon, bool rifle)
         {
-            var c = new ItemConfig { Name = "$epicguns_" + key, Description = "$epicguns_" + key + "_desc", CraftingStation = CraftingStations.Forge, RepairStation = weapon ? CraftingStations.Forge : null, MinStationLevel = rifle ? 2 : 1, Amount = 1, StackSize = weapon ? 1 : 200, Weight = weapon ? 4f : 0.03f, Icon = EpicGunAssets.LoadSprite(icon), Requirements = Requirements(key) };
-            return c;
+            return new ItemConfig { Name = "$epicguns_" + key, Description = "$epicguns_" + key + "_desc", CraftingStation = CraftingStations.Forge, RepairStation = weapon ? CraftingStations.Forge : null, MinStationLevel = rifle ? 2 : 1, Amount = 1, StackSize = weapon ? 1 : 200, Weight = weapon ? 4f : 0.03f, Icon = EpicGunAssets.LoadSprite(icon), Requirements = Requirements(key) };
         }
         private static RequirementConfig[] Requirements(string key)
         {
